@@ -141,6 +141,26 @@ namespace SysVulnCheck.PatchesCheckers
         }
 
         /// <summary>
+        /// The rule of SIGRedChecker and ZerologonChecker: "?" with no installed updates, "true"
+        /// when a listed KB is installed, "false" when the newest security update is older than the
+        /// cutoff (yyyyMMdd), else "true" from five security updates on or after it and "?" below.
+        /// </summary>
+        protected string patched_by_kbs_and_cutoff(List<string> kb_patches, string cutoff)
+        {
+            if (!_os_info.kbs.Any())
+                return "?";
+            if (isKBInstalled(_os_info.kbs, kb_patches))
+                return "true";
+
+            DateTime cutoff_date = DateTime.ParseExact(cutoff, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
+            if (DateTime.Compare(_os_info.last_security_update, cutoff_date) < 0)
+                return "false";
+            if (_os_info.security_patches.Values.Count(date => DateTime.Compare(date, cutoff_date) >= 0) >= 5)
+                return "true";
+            return "?";
+        }
+
+        /// <summary>
         /// Matching is exact and case-sensitive, so "kb958644" would not match "KB958644".
         /// </summary>
         protected bool isKBInstalled(List<string> kbs, List<string> kb_patches)

@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+// Tests that start the program share its fixed work and log folders, so no two run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FenroDor.Tests
+{
+    /// <summary>
+    /// Starts the built program under Mono as a user does, with standard input closed so that
+    /// "Press any key" returns at once.
+    /// </summary>
+    static class ProgramRun
+    {
+        public static string Exe
+        {
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FenroDor.exe"); }
+        }
+
+        public static int Run(out string output, IDictionary<string, string> env, string work_dir, params string[] args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args));
+            start.UseShellExecute = false;
+            start.RedirectStandardInput = true;
+            start.RedirectStandardOutput = true;
+            start.WorkingDirectory = work_dir ?? Path.GetTempPath();
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (env != null)
+                foreach (KeyValuePair<string, string> pair in env)
+                    start.EnvironmentVariables[pair.Key] = pair.Value;
+
+            using (Process proc = Process.Start(start))
+            {
+                proc.StandardInput.Close();
+                output = proc.StandardOutput.ReadToEnd();
+                proc.WaitForExit();
+                return proc.ExitCode;
+            }
+        }
+    }
+}
