@@ -10,24 +10,18 @@ using Xunit;
 namespace FenroDor.Tests
 {
     /// <summary>
-    /// Starts the built program under Mono as a user does, with standard input closed so that
-    /// "Press any key" returns at once.
+    /// Starts the built program as the README's start command does (stubs/run.sh), with standard
+    /// input closed so that "Press any key" returns at once.
     /// </summary>
     static class ProgramRun
     {
-        public static string Exe
-        {
-            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FenroDor.exe"); }
-        }
-
         public static int Run(out string output, IDictionary<string, string> env, string work_dir, params string[] args)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args));
+            ProcessStartInfo start = new ProcessStartInfo("sh", "\"" + Path.Combine(StandIn.Stubs, "run.sh") + "\" " + string.Join(" ", args));
             start.UseShellExecute = false;
             start.RedirectStandardInput = true;
             start.RedirectStandardOutput = true;
             start.WorkingDirectory = work_dir ?? Path.GetTempPath();
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
             if (env != null)
                 foreach (KeyValuePair<string, string> pair in env)
                     start.EnvironmentVariables[pair.Key] = pair.Value;
