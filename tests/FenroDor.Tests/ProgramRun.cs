@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // Tests that start the program share its fixed work and log folders, so no two run at once.
@@ -17,7 +18,8 @@ namespace FenroDor.Tests
     {
         public static int Run(out string output, IDictionary<string, string> env, string work_dir, params string[] args)
         {
-            ProcessStartInfo start = new ProcessStartInfo("sh", "\"" + Path.Combine(StandIn.Stubs, "run.sh") + "\" " + string.Join(" ", args));
+            // Mono splits the arguments as a POSIX shell does, so each is single-quoted.
+            ProcessStartInfo start = new ProcessStartInfo("sh", string.Join(" ", new[] { Path.Combine(StandIn.Stubs, "run.sh") }.Concat(args).Select(arg => "'" + arg + "'")));
             start.UseShellExecute = false;
             start.RedirectStandardInput = true;
             start.RedirectStandardOutput = true;

@@ -43,7 +43,8 @@ namespace FenroDor.Tests
                 Assert.StartsWith("ESVC_" + Environment.MachineName + "_", zip);
                 Assert.Matches(@"_\d{14}\.zip$", zip);
                 Assert.Contains(standIn.ZipEntries(), name => name.StartsWith("log_") && name.EndsWith(".ii"));
-                Assert.DoesNotContain("earlier.txt", standIn.ZipEntries());
+                // No scripts folder and no SQL Server: no script or SQL output either.
+                Assert.DoesNotContain(standIn.ZipEntries(), name => name.EndsWith(".txt"));
 
                 DataSet tables = standIn.Tables();
                 Assert.Equal("true", tables.Tables["SystemInfo"].Rows[0]["admin"]);
