@@ -80,6 +80,27 @@ namespace FenroDor.Tests
             return "<EventData>" + string.Concat(values.Select(v => "<Data>" + v + "</Data>")) + "</EventData>";
         }
 
+        /// <summary>
+        /// Writes an HKEY_LOCAL_MACHINE key's values.xml as Mono's file registry keeps it; values
+        /// are given as name, value, name, value... (a string or a byte[]; "" is the default value).
+        /// Mono opens a key through its lower-case folder, so a key that the code opens is given in
+        /// lower case. Returns the values.xml path.
+        /// </summary>
+        public string SetValues(string key, params object[] pairs)
+        {
+            string dir = Path.Combine(Registry, "LocalMachine", key.Replace('\\', '/'));
+            Directory.CreateDirectory(dir);
+            StringBuilder xml = new StringBuilder("<values>\n");
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                byte[] bytes = pairs[i + 1] as byte[];
+                xml.Append("<value name=\"" + pairs[i] + "\"\ntype=\"" + (bytes != null ? "bytearray" : "string") + "\">"
+                    + (bytes != null ? Convert.ToBase64String(bytes) : System.Security.SecurityElement.Escape((string)pairs[i + 1])) + "</value>\n");
+            }
+            File.WriteAllText(Path.Combine(dir, "values.xml"), xml.Append("</values>\n").ToString());
+            return Path.Combine(dir, "values.xml");
+        }
+
         /// <summary>Runs the program with /noupdate and /outdir; returns its exit code.</summary>
         public int Run(out string output, params string[] args)
         {
