@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data;
-using Microsoft.Win32;
 
 namespace SysVulnCheck.PatchesCheckers
 {
@@ -32,7 +31,7 @@ namespace SysVulnCheck.PatchesCheckers
         protected override DataRow create_row()
         {
             // Applies only where Exchange Server is installed.
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\ExchangeServer\v15\Setup") == null)
+            if (!isExchangeInstalled("v15"))
             {
                 _row["applicable"] = "false";
                 return _row;

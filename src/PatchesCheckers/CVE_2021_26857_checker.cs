@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data;
-using Microsoft.Win32;
 
 namespace SysVulnCheck.PatchesCheckers
 {
@@ -31,9 +30,8 @@ namespace SysVulnCheck.PatchesCheckers
 
         protected override DataRow create_row()
         {
-            // Applies only where Exchange Server is installed; v14 is Exchange 2010.
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\ExchangeServer\v15\Setup") == null &&
-                Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\ExchangeServer\v14\Setup") == null)
+            // Applies only where Exchange Server is installed.
+            if (!isExchangeInstalled("v15", "v14"))
             {
                 _row["applicable"] = "false";
                 return _row;

@@ -4,6 +4,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using System.Management;
+using Microsoft.Win32;
 
 namespace SysVulnCheck.PatchesCheckers
 {
@@ -158,6 +159,15 @@ namespace SysVulnCheck.PatchesCheckers
             if (_os_info.security_patches.Values.Count(date => DateTime.Compare(date, cutoff_date) >= 0) >= 5)
                 return "true";
             return "?";
+        }
+
+        /// <summary>
+        /// Whether Exchange Server is installed: one of the versions' Setup keys exists (v15 is
+        /// Exchange 2013 to 2019, v14 Exchange 2010).
+        /// </summary>
+        protected bool isExchangeInstalled(params string[] versions)
+        {
+            return versions.Any(version => Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\ExchangeServer\" + version + @"\Setup") != null);
         }
 
         /// <summary>
