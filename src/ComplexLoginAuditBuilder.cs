@@ -634,11 +634,11 @@ namespace SysVulnCheck
                         }
                     }
                     e_prev = e;
-                    // The last chain is closed here because no later event would close it.
-                    if (e == last_e && tempList.Any())
-                    {
-                        attempt_chains.Add(tempList);
-                    }
+                }
+                // The last chain is closed here because no later event would close it.
+                if (e == last_e && tempList.Any())
+                {
+                    attempt_chains.Add(tempList);
                 }
             }
 

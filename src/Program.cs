@@ -78,7 +78,7 @@ namespace SysVulnCheck
             {
                 case 1:
                     //if specified outdir is an existing directory
-                    string uri_output = new Uri(out_dir_s1).LocalPath;
+                    string uri_output = new Uri(Path.GetFullPath(out_dir_s1)).LocalPath;
                     Console.WriteLine("Specified output directory: " + uri_output);
 
                     if (uri_output.EndsWith(@"\"))

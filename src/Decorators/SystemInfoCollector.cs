@@ -3,6 +3,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Reflection;
 using System.Security.Principal;
+using Microsoft.Win32;
 
 namespace SysVulnCheck.Decorators
 {
@@ -32,7 +33,10 @@ namespace SysVulnCheck.Decorators
             // Reports this assembly's version, not the host process's.
             string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             bool admin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
-            NTInfoDT.Rows.Add(version, Environment.MachineName, Environment.UserName, Environment.OSVersion.ToString(), admin);
+            // Environment.OSVersion reports 6.2 on Windows 8.1 and later, so the version comes from the registry.
+            string os_version = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "productName", "").ToString() + " " +
+                Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber", "").ToString();
+            NTInfoDT.Rows.Add(version, Environment.MachineName, Environment.UserName, os_version, admin);
 
             ResultObjectDataSet.Tables.Add(NTInfoDT);
             return ResultObjectDataSet;

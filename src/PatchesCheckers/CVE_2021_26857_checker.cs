@@ -24,7 +24,7 @@ namespace SysVulnCheck.PatchesCheckers
             _os_info = os_info;
 
             //ref1 - https://msrc.microsoft.com/update-guide/vulnerability/CVE-2021-26857
-            _names_affected = new string[] { "2012", "2012 R2", "Server" };
+            _names_affected = new string[] { "2008", "2008 R2", "2012", "2012 R2", "Server" };
             _versions_affected = new string[] { "1607", "1809" };
         }
 

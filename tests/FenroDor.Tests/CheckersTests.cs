@@ -3,6 +3,7 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using Microsoft.CSharp;
 using SysVulnCheck;
 using SysVulnCheck.PatchesCheckers;
@@ -80,12 +81,22 @@ namespace FenroDor.Tests
             Assert.Equal("?", new EternalDarknessChecker(NewRow(), OsWithUpdates("20200312", 4, 3)).checkForVulnerability()["patched"]);
         }
 
-        [Fact]
-        public void ExchangeChecker_OnMachineWithoutExchange_IsNotApplicable()
+        [Theory]
+        [InlineData("Windows Server 2016 Standard", "14393", "1607", null, "false", "?")]     // no Exchange
+        [InlineData("Windows Server 2008 R2 Enterprise", "7601", "", "v14", "true", "false")]  // Exchange 2010 SP3, updates from 2019 only
+        public void ExchangeChecker_AppliesWhereExchangeIsInstalled(string os_name, string build, string release, string exchange, string applicable, string patched)
         {
-            DataRow row = new CVE_2021_26855_checker(NewRow(), Os("Windows Server 2016 Standard", "14393", "1607", "KB5000871")).checkForVulnerability();
-            Assert.Equal("false", row["applicable"]);
-            Assert.Equal("?", row["patched"]);
+            using (StandIn standIn = new StandIn())
+            {
+                standIn.SetValues(@"software\microsoft\windows nt\currentversion", "productName", os_name, "CurrentBuildNumber", build, "ReleaseId", release);
+                if (exchange != null)
+                    standIn.SetValues(@"software\microsoft\exchangeserver\" + exchange + @"\setup");
+                WmiJobsTests.SaveInstances(standIn, "Win32_QuickFixEngineering", WmiJobsTests.Update("KB4530734", "Security Update", "12/10/2019"));
+
+                DataRow row = standIn.RunTables().Tables["vulnerability_patches"].Rows.Cast<DataRow>().Single(r => r["name"].ToString() == "CVE-2021-26857");
+                Assert.Equal(applicable, row["applicable"]);
+                Assert.Equal(patched, row["patched"]);
+            }
         }
 
         [Theory]

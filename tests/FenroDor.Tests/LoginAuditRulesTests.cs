@@ -48,6 +48,10 @@ namespace FenroDor.Tests
             DataRow bySrc = byUser.stats_table3.Rows.Cast<DataRow>().Single();
             Assert.Equal(5, bySrc["attempts_count"]);
             Assert.Equal(@"CORP\a, CORP\b, ", bySrc["users"]);
+
+            // A lone remote failure is a chain of its own.
+            LoginAudit lone = Audit(Logon(4625, 0, "45.155.205.12", "Administrator"));
+            Assert.Equal(1, lone.stats_table1.Rows.Cast<DataRow>().Single()["remote_failed_count"]);
         }
 
         [Fact]

@@ -35,8 +35,9 @@ namespace FenroDor.Tests
                 Directory.CreateDirectory("/Logs");
                 File.WriteAllText("/Logs/earlier.txt", "x");
 
+                // A relative /outdir is taken from the working directory.
                 string output;
-                Assert.Equal(0, standIn.Run(out output));
+                Assert.Equal(0, ProgramRun.Run(out output, standIn.Env, standIn.Root, "/noupdate", "/outdir:out"));
                 Assert.Contains("Done.", output);
 
                 string zip = Path.GetFileName(standIn.Zip);

@@ -12,7 +12,7 @@ namespace FenroDor.Tests
     /// </summary>
     public class WmiJobsTests
     {
-        private static void SaveInstances(StandIn standIn, string className, params string[] instances)
+        internal static void SaveInstances(StandIn standIn, string className, params string[] instances)
         {
             string dir = Path.Combine(standIn.Windir, "System32", "wbem");
             Directory.CreateDirectory(dir);
@@ -27,7 +27,7 @@ namespace FenroDor.Tests
             return xml + "</instance>";
         }
 
-        private static string Update(string id, string description, string installedOn)
+        internal static string Update(string id, string description, string installedOn)
         {
             return Instance("HotFixID", id, "Description", description, "InstalledBy", @"NT AUTHORITY\SYSTEM", "InstalledOn", installedOn);
         }
@@ -82,6 +82,7 @@ namespace FenroDor.Tests
                 DataTable patches = standIn.RunTables().Tables["vulnerability_patches"];
                 Func<string, object> patched = name => patches.Rows.Cast<DataRow>().Single(row => row["name"].ToString() == name)["patched"];
 
+                Assert.Equal("Windows 10 Pro 18363", patches.DataSet.Tables["SystemInfo"].Rows[0]["os_version"]);
                 Assert.Equal("true", patched("CVE-2020-0601"));   // its KB is installed
                 Assert.Equal("?", patched("CVE-2020-0796"));      // four security updates since the cutoff
                 Assert.Equal("false", patched("CVE-2020-16898")); // the newest is older than the cutoff
