@@ -43,12 +43,13 @@ namespace SysVulnCheck
                 request.EnableSsl = _secure_connection;
             }
 
-            Stream file_stream = File.OpenRead(filename);
+            Stream file_stream = null;
 
             string result;
 
             try
             {
+                file_stream = File.OpenRead(filename);
                 using (Stream ftp_stream = request.GetRequestStream())
                 {
                     file_stream.CopyTo(ftp_stream);
@@ -66,7 +67,7 @@ namespace SysVulnCheck
                 result = e.GetType().Name + ": " + e.Message;
             }
 
-            file_stream.Close();
+            file_stream?.Close();
 
             return result;
         }

@@ -10,8 +10,6 @@ namespace SysVulnCheck
     abstract class ResultObjectDecor : ResultObject
     {
         private ResultObject _resultToBeDecorated;
-        private string[] _cmdArgs;
-        List<string> _necessary_apps;
 
         /// <summary>
         /// The wrapped result is not checked for null, so a null one fails only on the first
@@ -40,13 +38,13 @@ namespace SysVulnCheck
         public virtual string[] cmdArgs
         {
             get { return _resultToBeDecorated.cmdArgs; }
-            set { _cmdArgs = value; }
+            set { _resultToBeDecorated.cmdArgs = value; }
         }
 
         public List<string> necessaryApps
         {
             get { return _resultToBeDecorated.necessaryApps; }
-            set { _necessary_apps = value; }
+            set { _resultToBeDecorated.necessaryApps = value; }
         }
     }
 }

@@ -78,7 +78,8 @@ namespace SysVulnCheck
                 var invocationOptions = new InvokeMethodOptions();
                 var securityDescriptor = queryObj.InvokeMethod("GetSecurityDescriptor", null, invocationOptions);
                 var sd = (ManagementBaseObject)securityDescriptor["Descriptor"];
-                var employees = sd["DACL"] as ManagementBaseObject[];
+                // With no descriptor or a null DACL the share's row keeps empty user lists.
+                var employees = (sd?["DACL"] as ManagementBaseObject[]) ?? new ManagementBaseObject[0];
                 var warraper = queryObj["Name"] as string;
                 string folderPath = string.Empty;
                 string caption = string.Empty;

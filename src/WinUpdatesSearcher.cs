@@ -55,6 +55,7 @@ namespace SysVulnCheck
                     list.Add(WmiObject["HotFixID"].ToString());
 
                     int k = numberOfTries;
+                    parsedTime = DateTime.MinValue;
                     while (k > 0)
                     {
                         try
@@ -68,10 +69,8 @@ namespace SysVulnCheck
                                 wUpdateResultsTable.Rows.Add(WmiObject["HotFixID"].ToString(), description, splitPCName(WmiObject["InstalledBy"].ToString()), parsedTime);
                                 if (description == "Security Update")
                                 {
-                                    // Dictionary.Add throws ArgumentException on a repeated
-                                    // HotFixID; the outer catch then stops reading the remaining
-                                    // updates.
-                                    security_patches.Add(WmiObject["HotFixID"].ToString(), parsedTime);
+                                    // A repeated HotFixID keeps one entry, with the date read last.
+                                    security_patches[WmiObject["HotFixID"].ToString()] = parsedTime;
                                 }
                                 k = 0;
                             }
@@ -84,7 +83,7 @@ namespace SysVulnCheck
                                 wUpdateResultsTable.Rows.Add(WmiObject["HotFixID"].ToString(), description, splitPCName(WmiObject["InstalledBy"].ToString()), parsedTime);
                                 if (description == "Security Update")
                                 {
-                                    security_patches.Add(WmiObject["HotFixID"].ToString(), parsedTime);
+                                    security_patches[WmiObject["HotFixID"].ToString()] = parsedTime;
                                 }
                                 k = 0;
                             }
@@ -97,7 +96,7 @@ namespace SysVulnCheck
                                 wUpdateResultsTable.Rows.Add(WmiObject["HotFixID"].ToString(), description, splitPCName(WmiObject["InstalledBy"].ToString()), parsedTime);
                                 if (description == "Security Update")
                                 {
-                                    security_patches.Add(WmiObject["HotFixID"].ToString(), parsedTime);
+                                    security_patches[WmiObject["HotFixID"].ToString()] = parsedTime;
                                 }
                                 k = 0;
                             }
@@ -111,7 +110,7 @@ namespace SysVulnCheck
                                 wUpdateResultsTable.Rows.Add(WmiObject["HotFixID"].ToString(), description, splitPCName(WmiObject["InstalledBy"].ToString()), null);
                                 if (description == "Security Update")
                                 {
-                                    security_patches.Add(WmiObject["HotFixID"].ToString(), DateTime.MinValue);
+                                    security_patches[WmiObject["HotFixID"].ToString()] = DateTime.MinValue;
                                 }
 
                                 k = 0;
@@ -131,8 +130,8 @@ namespace SysVulnCheck
                         }
                     }
 
-                    // parsedTime carries over from the previous update when every format fails, so
-                    // that earlier date can be compared again here.
+                    // parsedTime stays MinValue when every format fails, so an undated update does
+                    // not change the date.
                     if (DateTime.Compare(parsedTime, last_security_update) > 0 && WmiObject["Description"].ToString() == "Security Update")
                     {
                         last_security_update = parsedTime;

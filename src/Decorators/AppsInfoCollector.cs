@@ -231,8 +231,8 @@ namespace SysVulnCheck.Decorators
                     {
                         necessaryApps.Add(name);
                     }
-                    regKey.Close();
                 }
+                regKey.Close();
             }
             root.Close();
         }

@@ -54,16 +54,14 @@ namespace SysVulnCheck.Decorators
 
             foreach(string line in hostsFile)
             {
-                // Only lines that begin with '#' count as comments; a line of only spaces still
-                // becomes a row with an empty redirect.
-                if (line != string.Empty && !line.StartsWith("#"))
+                // Blank lines and lines whose first text is '#' are skipped.
+                if (line.Trim() != string.Empty && !line.Trim().StartsWith("#"))
                 {
                     host = string.Empty;
                     comment = string.Empty;
-                    // Split() with no arguments splits on every whitespace char and keeps empty
-                    // entries, so leading or repeated whitespace yields empty redirect or host
-                    // fields.
-                    test = line.Split();
+                    // Splits on any run of whitespace, so leading, repeated or tab separators leave
+                    // no empty redirect or host fields.
+                    test = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                     redirect = test[0];
                     if (test.Length > 1) { host = test[1]; }
                     // The comment is everything after the first '#', so it also fills when '#'

@@ -73,8 +73,9 @@ namespace SysVulnCheck.Decorators
             proc.WaitForExit();
             if (proc.ExitCode != 0)
             {
-                Trace.WriteLine("ERROR: net: " + errorStream.ReadToEnd() + output);
-                return errorStream.ReadToEnd();
+                string error = errorStream.ReadToEnd();
+                Trace.WriteLine("ERROR: net: " + error + output);
+                return error;
             }
             return output;
         }

@@ -129,17 +129,20 @@ namespace SysVulnCheck.Decorators
 
 
                 // A line with nothing before ':' (usually a blank line) closes a rule and adds a
-                // row. The fields are not reset afterwards, so a rule that lacks a key inherits
-                // the value from the rule before it, and each extra blank line adds a duplicate
-                // row.
+                // row. The fields are then cleared, so a rule that lacks a key leaves it empty.
                 if ((parts[0] == "") && (first_run == false))
                 {
                     table.Rows.Add(successively_rule_name, successively_enabled, successively_direction,
                         successively_profiles, successively_grouping, successively_local_ip, successively_remote_ip,
                         successively_protocol, successively_local_port, successively_remote_port, successively_edge_traversal, successively_action);
+                    successively_rule_name = successively_enabled = successively_direction = successively_profiles = successively_grouping
+                        = successively_local_ip = successively_remote_ip = successively_protocol = successively_local_port
+                        = successively_remote_port = successively_edge_traversal = successively_action = "";
+                    first_run = true;
                 }
-                // first_run only stops a row from being added for the very first line.
-                first_run = false;
+                // first_run stops a row from being added until a "key: value" line follows the
+                // last row, so extra blank lines add no duplicate rows.
+                if (parts.Length > 1) { first_run = false; }
 
                 if (parts.Length > 1)
                 {

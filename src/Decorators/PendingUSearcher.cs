@@ -78,8 +78,9 @@ namespace SysVulnCheck.Decorators
             int status = proc.ExitCode;
             if (status != 0)
             {
-                Trace.WriteLine("ERROR: powershell: " + errorStream.ReadToEnd() + output + "return:" + status);
-                return errorStream.ReadToEnd();
+                string error = errorStream.ReadToEnd();
+                Trace.WriteLine("ERROR: powershell: " + error + output + "return:" + status);
+                return error;
             }
             return output;
         }

@@ -59,8 +59,9 @@ namespace SysVulnCheck.Decorators
             // produces "no" because it has no RUNNING state.
             if (status != 1060 && status != 0)
             {
-                Trace.WriteLine("ERROR: sc: " + errorStream.ReadToEnd() + output + "return:" + status);
-                return errorStream.ReadToEnd();
+                string error = errorStream.ReadToEnd();
+                Trace.WriteLine("ERROR: sc: " + error + output + "return:" + status);
+                return error;
             }
             return output;
         }

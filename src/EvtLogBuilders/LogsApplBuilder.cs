@@ -36,9 +36,9 @@ namespace SysVulnCheck.EvtLogBuilders
                         {
                             xml.LoadXml(eventdetail.ToXml());
                             // The first and fifth Data elements are stored; an event with fewer
-                            // than five makes indexing fail and ends the scan.
+                            // than five stores "" for the fifth.
                             _evtLogs.Add(new EvtLog(eventdetail.Id, int.Parse(xml.GetElementsByTagName("EventRecordID")[0].InnerXml),
-                                xml.GetElementsByTagName("Data")[0].InnerXml, xml.GetElementsByTagName("Data")[4].InnerXml, eventdetail.TimeCreated));
+                                xml.GetElementsByTagName("Data")[0].InnerXml, xml.GetElementsByTagName("Data")[4]?.InnerXml ?? "", eventdetail.TimeCreated));
                         }
                     } else if (eventdetail.Id == 257 || eventdetail.Id == 258)
                     {

@@ -49,7 +49,17 @@ namespace FenroDor.Tests
                     "RemotePort:                           Any",
                     "Edge traversal:                       No",
                     "Action:                               Allow",
-                    "Ok.");
+                    "",
+                    "Rule Name:                            File and Printer Sharing (Echo Request - ICMPv4-In)",
+                    "----------------------------------------------------------------------",
+                    "Enabled:                              No",
+                    "Protocol:                             ICMPv4",
+                    "                                      Type    Code",
+                    "                                      8       Any",
+                    "Action:                               Allow",
+                    "",
+                    "Ok.",
+                    "");
                 standIn.SaveOutput("netsh", "advfirewall show allprofiles",
                     "",
                     "Domain Profile Settings:",
@@ -98,11 +108,14 @@ namespace FenroDor.Tests
                 Assert.Equal("", netstat[1]["process_name"]);
                 Assert.Equal(new[] { "UDP", "[::1]", "1900", "*", "*", "", "SSDPSRV [svchost.exe]", "3100" }, netstat[2].ItemArray);
 
-                DataRow rule = tables.Tables["Firewall"].Rows.Cast<DataRow>().Single();
-                Assert.Equal("Remote Desktop - User Mode (TCP-In)", rule["rule_name"]);
-                Assert.Equal("Yes", rule["enabled"]);
-                Assert.Equal("3389", rule["local_port"]);
-                Assert.Equal("Allow", rule["action"]);
+                DataRow[] rules = tables.Tables["Firewall"].Rows.Cast<DataRow>().ToArray();
+                Assert.Equal(2, rules.Length);   // one row a rule, however many blank lines follow
+                Assert.Equal("Remote Desktop - User Mode (TCP-In)", rules[0]["rule_name"]);
+                Assert.Equal("Yes", rules[0]["enabled"]);
+                Assert.Equal("3389", rules[0]["local_port"]);
+                Assert.Equal("Allow", rules[0]["action"]);
+                Assert.Equal("No", rules[1]["enabled"]);
+                Assert.Equal("", rules[1]["local_port"]);   // not inherited from the rule before it
                 Assert.Equal(new[] { "ON", "ON", "OFF" }, tables.Tables["FirewallStatus"].Rows[0].ItemArray);
 
                 DataRow policy = tables.Tables["AccountsPolicy"].Rows.Cast<DataRow>().Single();

@@ -75,17 +75,18 @@ namespace FenroDor.Tests
             {
                 standIn.SetValues(@"software\microsoft\windows nt\currentversion", "productName", "Windows 10 Pro", "CurrentBuildNumber", "18363", "ReleaseId", "1909");
                 SaveInstances(standIn, "Win32_QuickFixEngineering",
-                    Update("KB4528760", "Security Update", "1/14/2020"),
+                    Update("KB4528760", "Security Update", "1/14/2020"), Update("KB4528760", "Security Update", "1/14/2020"),
                     Update("KB1", "Security Update", "4/14/2020"), Update("KB2", "Security Update", "5/12/2020"),
-                    Update("KB3", "Security Update", "6/9/2020"), Update("KB4", "Security Update", "7/14/2020"));
+                    Update("KB3", "Security Update", "6/9/2020"), Update("KB4", "Security Update", "7/14/2020"),
+                    Update("KB5", "Update", "11/10/2020"), Update("KB6", "Security Update", ""));
 
                 DataTable patches = standIn.RunTables().Tables["vulnerability_patches"];
                 Func<string, object> patched = name => patches.Rows.Cast<DataRow>().Single(row => row["name"].ToString() == name)["patched"];
 
                 Assert.Equal("Windows 10 Pro 18363", patches.DataSet.Tables["SystemInfo"].Rows[0]["os_version"]);
                 Assert.Equal("true", patched("CVE-2020-0601"));   // its KB is installed
-                Assert.Equal("?", patched("CVE-2020-0796"));      // four security updates since the cutoff
-                Assert.Equal("false", patched("CVE-2020-16898")); // the newest is older than the cutoff
+                Assert.Equal("?", patched("CVE-2020-0796"));      // four security updates since the cutoff, past a repeated one
+                Assert.Equal("false", patched("CVE-2020-16898")); // the newest dated one is older than the cutoff
             }
         }
 
@@ -101,22 +102,26 @@ namespace FenroDor.Tests
                     + "<property name='Trustee'><object><property name='Name'>Everyone</property><property name='Domain'></property></object></property></object>"
                     + "<object><property name='AccessMask'>1245631</property><property name='AceType'>1</property>"
                     + "<property name='Trustee'><object><property name='Name'>CREATOR OWNER</property><property name='Domain'></property></object></property></object>"
-                    + "</array></property></object></property></method></instance>");
+                    + "</array></property></object></property></method></instance>",
+                    // a null DACL
+                    "<instance><property name='Name'>open</property><method name='GetSecurityDescriptor'><property name='Descriptor'><object/></property></method></instance>");
                 SaveInstances(standIn, "Win32_Share",
                     Instance("Name", "data", "Path", @"C:\Shares\data"),
+                    Instance("Name", "open", "Path", @"C:\Shares\open"),
                     Instance("Name", "C$", "Path", @"C:\"));
 
                 DataTable shares = standIn.RunTables().Tables["SharedFolders"];
 
-                Assert.Equal(2, shares.Rows.Count);
+                Assert.Equal(3, shares.Rows.Count);
                 DataRow data = shares.Rows[0];
                 Assert.Equal("data", data["share_name"]);
                 Assert.Equal(@"C:\Shares\data", data["abs_path"]);
                 Assert.Equal("", data["acl"]);
                 Assert.Equal(@"Everyone, \CREATOR OWNER (denied), ", data["Users"]);
                 Assert.Equal(@"Everyone, \CREATOR OWNER (denied), ", data["Write_Permissions"]);
-                Assert.Equal("C$", shares.Rows[1]["share_name"]);
-                Assert.Equal(@"C:\", shares.Rows[1]["abs_path"]);
+                Assert.Equal(new object[] { "open", @"C:\Shares\open", "", "", "" }, shares.Rows[1].ItemArray);
+                Assert.Equal("C$", shares.Rows[2]["share_name"]);
+                Assert.Equal(@"C:\", shares.Rows[2]["abs_path"]);
             }
         }
     }
