@@ -34,8 +34,8 @@ namespace SysVulnCheck
 
             // Checked twice: the first check blocks a non-admin run unless /noadmin is given, the
             // second only warns when /noadmin let it through.
-            var identity = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-            if (!identity.IsInRole(WindowsBuiltInRole.Administrator) && !hasArg("/noadmin", args))
+            var principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
+            if (!principal.IsInRole(WindowsBuiltInRole.Administrator) && !hasArg("/noadmin", args))
             {
                 Console.WriteLine("Please run the program as Administrator.");
                 Console.WriteLine("Press any key to quit...");
@@ -43,7 +43,7 @@ namespace SysVulnCheck
                 return;
             }
 
-            if (!identity.IsInRole(WindowsBuiltInRole.Administrator))
+            if (!principal.IsInRole(WindowsBuiltInRole.Administrator))
             {
                 Console.WriteLine("!!! TO COLLECT ALL NECESSARY INFORMATION, THE PROGRAM NEEDS TO BE RUN AS ADMINISTRATOR !!!\n");
             }
@@ -244,57 +244,57 @@ namespace SysVulnCheck
             lalDir.constructLoginAudit();
             ResultObject lalResults = lalDir.getLoginAudit();
 
-            DataTable table = new DataTable("security_logs");
-            DataTable tabel2 = new DataTable("terminalservices_localsessionmanager");
-            DataTable tabel3 = new DataTable("terminalservices_remoteconnectionmanager");
+            DataTable securityTable = new DataTable("security_logs");
+            DataTable localSessionTable = new DataTable("terminalservices_localsessionmanager");
+            DataTable remoteConnectionTable = new DataTable("terminalservices_remoteconnectionmanager");
 
-            table.Columns.Add("event_id", typeof(int));
-            table.Columns.Add("event_record_id", typeof(int));
-            table.Columns.Add("source_ip", typeof(string));
-            table.Columns.Add("domain", typeof(string));
-            table.Columns.Add("user", typeof(string));
-            table.Columns.Add("logon_type", typeof(int));
-            table.Columns.Add("logon_process_name", typeof(string));
-            table.Columns.Add("workstation_name", typeof(string));
-            table.Columns.Add("log_time", typeof(DateTime));
+            securityTable.Columns.Add("event_id", typeof(int));
+            securityTable.Columns.Add("event_record_id", typeof(int));
+            securityTable.Columns.Add("source_ip", typeof(string));
+            securityTable.Columns.Add("domain", typeof(string));
+            securityTable.Columns.Add("user", typeof(string));
+            securityTable.Columns.Add("logon_type", typeof(int));
+            securityTable.Columns.Add("logon_process_name", typeof(string));
+            securityTable.Columns.Add("workstation_name", typeof(string));
+            securityTable.Columns.Add("log_time", typeof(DateTime));
 
-            tabel2.Columns.Add("event_id", typeof(int));
-            tabel2.Columns.Add("event_record_id", typeof(int));
-            tabel2.Columns.Add("source_ip", typeof(string));
-            tabel2.Columns.Add("domain", typeof(string));
-            tabel2.Columns.Add("user", typeof(string));
-            tabel2.Columns.Add("workstation_name", typeof(string));
-            tabel2.Columns.Add("log_time", typeof(DateTime));
+            localSessionTable.Columns.Add("event_id", typeof(int));
+            localSessionTable.Columns.Add("event_record_id", typeof(int));
+            localSessionTable.Columns.Add("source_ip", typeof(string));
+            localSessionTable.Columns.Add("domain", typeof(string));
+            localSessionTable.Columns.Add("user", typeof(string));
+            localSessionTable.Columns.Add("workstation_name", typeof(string));
+            localSessionTable.Columns.Add("log_time", typeof(DateTime));
 
-            tabel3.Columns.Add("event_id", typeof(int));
-            tabel3.Columns.Add("event_record_id", typeof(int));
-            tabel3.Columns.Add("source_ip", typeof(string));
-            tabel3.Columns.Add("domain", typeof(string));
-            tabel3.Columns.Add("user", typeof(string));
-            tabel3.Columns.Add("workstation_name", typeof(string));
-            tabel3.Columns.Add("log_time", typeof(DateTime));
+            remoteConnectionTable.Columns.Add("event_id", typeof(int));
+            remoteConnectionTable.Columns.Add("event_record_id", typeof(int));
+            remoteConnectionTable.Columns.Add("source_ip", typeof(string));
+            remoteConnectionTable.Columns.Add("domain", typeof(string));
+            remoteConnectionTable.Columns.Add("user", typeof(string));
+            remoteConnectionTable.Columns.Add("workstation_name", typeof(string));
+            remoteConnectionTable.Columns.Add("log_time", typeof(DateTime));
 
             foreach (EvtLog evtLogLine in evtLogLst1)
             {
-                evtLogLine.addRowSecur(table);
+                evtLogLine.addRowSecur(securityTable);
             }
 
             foreach (EvtLog evtLogLine in evtLogLst2)
             {
-                evtLogLine.addRowMSWin(tabel2);
+                evtLogLine.addRowMSWin(localSessionTable);
             }
 
             foreach (EvtLog evtLogLine in evtLogLst3)
             {
-                evtLogLine.addRowMSWin(tabel3);
+                evtLogLine.addRowMSWin(remoteConnectionTable);
             }
 
             // The three raw log tables are added to the decorators' DataSet so one tables.xml
             // holds everything.
             var dataSet = lalResults.getResultDataSet();
-            dataSet.Tables.Add(table);
-            dataSet.Tables.Add(tabel2);
-            dataSet.Tables.Add(tabel3);
+            dataSet.Tables.Add(securityTable);
+            dataSet.Tables.Add(localSessionTable);
+            dataSet.Tables.Add(remoteConnectionTable);
 
             lalResults.dumpFiles(out_dir);
 
@@ -338,18 +338,18 @@ namespace SysVulnCheck
                     Console.WriteLine("Uploading " + out_zip_file + " to specified FTP repository.");
                 }
 
-                FTPuploader converter;
+                FTPuploader uploader;
                 if (ftp_username_s2.Length == 0)
                 {
-                    converter = new FTPuploader(ftp_url_s1);
+                    uploader = new FTPuploader(ftp_url_s1);
                 }
                 else
                 {
-                    converter = new FTPuploader(ftp_url_s1, ftp_username_s2, ftp_password_s3, true);
+                    uploader = new FTPuploader(ftp_url_s1, ftp_username_s2, ftp_password_s3, true);
                 }
 
                 //try upload
-                string upload_log = ftp_upload(converter, out_zip_file);
+                string upload_log = ftp_upload(uploader, out_zip_file);
 
                 // FTP reply 226 means the transfer completed; only then is the local ZIP deleted.
                 if (upload_log.StartsWith("226 "))
@@ -362,8 +362,8 @@ namespace SysVulnCheck
                 else if (upload_log.Contains("AuthenticationException") || upload_log.Contains("534"))
                 {
                     //if no logon validation is needed, try again with another class instance
-                    converter = new FTPuploader(ftp_url_s1, ftp_username_s2, ftp_password_s3, false);
-                    string upload_log2 = ftp_upload(converter, out_zip_file);
+                    uploader = new FTPuploader(ftp_url_s1, ftp_username_s2, ftp_password_s3, false);
+                    string upload_log2 = ftp_upload(uploader, out_zip_file);
 
                     if (upload_log2.StartsWith("226 "))
                     {
