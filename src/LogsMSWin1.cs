@@ -19,42 +19,42 @@ namespace SysVulnCheck
 
         override public void buildList()
         {
-            EventLogQuery eventsQuerywin1 = new EventLogQuery("Microsoft-Windows-TerminalServices-LocalSessionManager/Operational", PathType.LogName);
+            EventLogQuery eventsQuery = new EventLogQuery("Microsoft-Windows-TerminalServices-LocalSessionManager/Operational", PathType.LogName);
             // LoadXml replaces the previous content, so one document is reused for every record.
-            XmlDocument eventWin1 = new XmlDocument();
+            XmlDocument xml = new XmlDocument();
 
             try
             {
-                EventLogReader queryReaderwin1 = new EventLogReader(eventsQuerywin1);
-                EventRecord eventwin1 = queryReaderwin1.ReadEvent();
+                EventLogReader queryReader = new EventLogReader(eventsQuery);
+                EventRecord eventRec = queryReader.ReadEvent();
 
                 // ReadEvent returns null after the last record, which ends the loop.
-                while (eventwin1 != null)
+                while (eventRec != null)
                 {
                     // Event ID 21 : Session logon succeeded
-                    if (eventwin1.Id == 21)
+                    if (eventRec.Id == 21)
                     {
-                        eventWin1.LoadXml(eventwin1.ToXml());
+                        xml.LoadXml(eventRec.ToXml());
 
-                        string[] domain = eventWin1.GetElementsByTagName("User")[0].InnerXml.Split('\\');
+                        string[] domain_user = xml.GetElementsByTagName("User")[0].InnerXml.Split('\\');
                         
                         _evtLogs.Add(
                         new EvtLog(
-                            eventwin1.Id,
-                            Int32.Parse(eventWin1.GetElementsByTagName("EventRecordID")[0].InnerXml),
-                            eventWin1.GetElementsByTagName("Address")[0].InnerXml,
-                            domain[0],
-                            domain[1],
+                            eventRec.Id,
+                            Int32.Parse(xml.GetElementsByTagName("EventRecordID")[0].InnerXml),
+                            xml.GetElementsByTagName("Address")[0].InnerXml,
+                            domain_user[0],
+                            domain_user[1],
                             0,
                             "",
                             "",
-                            eventWin1.GetElementsByTagName("Computer")[0].InnerXml,
-                            eventwin1.TimeCreated
+                            xml.GetElementsByTagName("Computer")[0].InnerXml,
+                            eventRec.TimeCreated
                             )
                             );
                     }
 
-                    eventwin1 = queryReaderwin1.ReadEvent();
+                    eventRec = queryReader.ReadEvent();
                 }
             }
             catch (EventLogNotFoundException e)

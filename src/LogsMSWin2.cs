@@ -19,42 +19,42 @@ namespace SysVulnCheck
 
         override public void buildList()
         {
-            EventLogQuery eventsQuerywin2 = new EventLogQuery("Microsoft-Windows-TerminalServices-RemoteConnectionManager/Operational", PathType.LogName);
+            EventLogQuery eventsQuery = new EventLogQuery("Microsoft-Windows-TerminalServices-RemoteConnectionManager/Operational", PathType.LogName);
             // LoadXml replaces the previous content, so one document is reused for every record.
-            XmlDocument eventWin2 = new XmlDocument();
+            XmlDocument xml = new XmlDocument();
 
             try
             {
-                EventLogReader queryReaderwin2 = new EventLogReader(eventsQuerywin2);
-                EventRecord eventwin2 = queryReaderwin2.ReadEvent();
+                EventLogReader queryReader = new EventLogReader(eventsQuery);
+                EventRecord eventRec = queryReader.ReadEvent();
 
                 // ReadEvent returns null after the last record, which ends the loop.
-                while (eventwin2 != null)
+                while (eventRec != null)
                 {
                     // Event ID 1149 : User authenticated
-                    if (eventwin2.Id == 1149)
+                    if (eventRec.Id == 1149)
                     {
-                        eventWin2.LoadXml(eventwin2.ToXml());
+                        xml.LoadXml(eventRec.ToXml());
                         
                         // Param3, Param2 and Param1 go into the same argument positions that
                         // LogsMSWin1 fills with address, domain and user.
                         _evtLogs.Add(
                             new EvtLog(
-                                eventwin2.Id,
-                                Int32.Parse(eventWin2.GetElementsByTagName("EventRecordID")[0].InnerXml),
-                                eventWin2.GetElementsByTagName("Param3")[0].InnerXml,
-                                eventWin2.GetElementsByTagName("Param2")[0].InnerXml,
-                                eventWin2.GetElementsByTagName("Param1")[0].InnerXml,
+                                eventRec.Id,
+                                Int32.Parse(xml.GetElementsByTagName("EventRecordID")[0].InnerXml),
+                                xml.GetElementsByTagName("Param3")[0].InnerXml,
+                                xml.GetElementsByTagName("Param2")[0].InnerXml,
+                                xml.GetElementsByTagName("Param1")[0].InnerXml,
                                 0,
                                 "",
                                 "",
-                                eventWin2.GetElementsByTagName("Computer")[0].InnerXml,
-                                eventwin2.TimeCreated
+                                xml.GetElementsByTagName("Computer")[0].InnerXml,
+                                eventRec.TimeCreated
                         )
                         );
                     }
 
-                    eventwin2 = queryReaderwin2.ReadEvent();
+                    eventRec = queryReader.ReadEvent();
                 }
             }
             catch (EventLogNotFoundException e)
