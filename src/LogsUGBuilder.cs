@@ -72,39 +72,39 @@ namespace SysVulnCheck
                         docEvent.LoadXml(eventRec.ToXml());
                         // The member's name, its SID and the group's name are read from the same
                         // Data list.
-                        string submittedBy = String.Empty;
-                        string submittedBySID = String.Empty;
-                        string targetName = String.Empty;
+                        string memberName = String.Empty;
+                        string memberSid = String.Empty;
+                        string groupName = String.Empty;
 
                         XmlNodeList evtNodes = docEvent.GetElementsByTagName("Data");
                         //iterate across XmlNodes and retrieve important UserData
                         foreach (XmlNode ur in evtNodes)
                         {
                             if (ur.Attributes["Name"].Value == "MemberName")
-                                submittedBy = ur.InnerXml;
+                                memberName = ur.InnerXml;
                             else if (ur.Attributes["Name"].Value == "MemberSid")
-                                submittedBySID = ur.InnerXml;
+                                memberSid = ur.InnerXml;
                             else if (ur.Attributes["Name"].Value == "TargetUserName")
-                                targetName = ur.InnerXml;
+                                groupName = ur.InnerXml;
                         }
 
                         // When MemberName is "-", the member SID is translated to an account name.
                         // If translation fails, the raw SID string is kept so the entry still
                         // names someone.
-                        if (submittedBy == "-")
+                        if (memberName == "-")
                             try
                             {
-                                submittedBy = new SecurityIdentifier(submittedBySID).Translate(typeof(NTAccount)).Value;
+                                memberName = new SecurityIdentifier(memberSid).Translate(typeof(NTAccount)).Value;
                             }
                             catch (Exception) //unable to identify Sid
                             {
-                                submittedBy = submittedBySID;
+                                memberName = memberSid;
                             }
 
                         // Membership entries use the shorter constructor, with the member in the
                         // third argument and the group in the fourth.
                         this._evtLogs.Add(new EvtLog(eventRec.Id,
-                            Int32.Parse(docEvent.GetElementsByTagName("EventRecordID")[0].InnerXml), submittedBy, targetName,
+                            Int32.Parse(docEvent.GetElementsByTagName("EventRecordID")[0].InnerXml), memberName, groupName,
                             null, null, null, eventRec.TimeCreated));
                     }
 
