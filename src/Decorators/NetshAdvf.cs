@@ -25,14 +25,14 @@ namespace SysVulnCheck.Decorators
             Console.WriteLine("Running netsh advfirewall...");
             // Both netsh runs happen outside the try blocks, so an exception from starting the
             // process propagates to the caller.
-            string advfirewallOutput = runNetsh("advfirewall firewall show rule name=all");
-            string advfirewallOutput2 = runNetsh("advfirewall show allprofiles");
+            string rulesOutput = runNetsh("advfirewall firewall show rule name=all");
+            string profilesOutput = runNetsh("advfirewall show allprofiles");
             DataTable firewallRules = null;
-            DataTable firewallRules2 = null;
+            DataTable firewallStatus = null;
 
             try
             {
-                firewallRules = parseNetsh(advfirewallOutput);
+                firewallRules = parseNetsh(rulesOutput);
             }
             catch (Exception e)
             {
@@ -41,7 +41,7 @@ namespace SysVulnCheck.Decorators
 
             try
             {
-                firewallRules2 = parseNetsh2(advfirewallOutput2);
+                firewallStatus = parseNetshProfiles(profilesOutput);
             }
             catch (Exception e)
             {
@@ -49,7 +49,7 @@ namespace SysVulnCheck.Decorators
             }
 
             if (firewallRules != null) { resultDataSet.Tables.Add(firewallRules); }
-            if (firewallRules2 != null) { resultDataSet.Tables.Add(firewallRules2); }
+            if (firewallStatus != null) { resultDataSet.Tables.Add(firewallStatus); }
             return resultDataSet;
         }
 
@@ -103,18 +103,18 @@ namespace SysVulnCheck.Decorators
 
             // Splits only on "\r\n", so output with bare '\n' line ends stays one line.
             string[] lines = Regex.Split(output, "\r\n");
-            string successively_rule_name = "";
-            string successively_enabled = "";
-            string successively_direction = "";
-            string successively_profiles = "";
-            string successively_grouping = "";
-            string successively_local_ip = "";
-            string successively_remote_ip = "";
-            string successively_protocol = "";
-            string successively_local_port = "";
-            string successively_remote_port = "";
-            string successively_edge_traversal = "";
-            string successively_action = "";
+            string current_rule_name = "";
+            string current_enabled = "";
+            string current_direction = "";
+            string current_profiles = "";
+            string current_grouping = "";
+            string current_local_ip = "";
+            string current_remote_ip = "";
+            string current_protocol = "";
+            string current_local_port = "";
+            string current_remote_port = "";
+            string current_edge_traversal = "";
+            string current_action = "";
 
             bool first_run = true;
             int number_key_messages = 12;
@@ -132,12 +132,12 @@ namespace SysVulnCheck.Decorators
                 // row. The fields are then cleared, so a rule that lacks a key leaves it empty.
                 if ((parts[0] == "") && (first_run == false))
                 {
-                    table.Rows.Add(successively_rule_name, successively_enabled, successively_direction,
-                        successively_profiles, successively_grouping, successively_local_ip, successively_remote_ip,
-                        successively_protocol, successively_local_port, successively_remote_port, successively_edge_traversal, successively_action);
-                    successively_rule_name = successively_enabled = successively_direction = successively_profiles = successively_grouping
-                        = successively_local_ip = successively_remote_ip = successively_protocol = successively_local_port
-                        = successively_remote_port = successively_edge_traversal = successively_action = "";
+                    table.Rows.Add(current_rule_name, current_enabled, current_direction,
+                        current_profiles, current_grouping, current_local_ip, current_remote_ip,
+                        current_protocol, current_local_port, current_remote_port, current_edge_traversal, current_action);
+                    current_rule_name = current_enabled = current_direction = current_profiles = current_grouping
+                        = current_local_ip = current_remote_ip = current_protocol = current_local_port
+                        = current_remote_port = current_edge_traversal = current_action = "";
                     first_run = true;
                 }
                 // first_run stops a row from being added until a "key: value" line follows the
@@ -154,7 +154,7 @@ namespace SysVulnCheck.Decorators
                        || parts[0] == "Nome da Regra" || parts[0] == "규칙 이름"
                        || parts[0] == "Szabály neve" || parts[0] == "规则名称"
                        || parts[0] == "Regelname" || parts[0] == "規則名稱"
-                       || parts[0] == "Όνομα κανόνα") { successively_rule_name = parts[1].Trim(); }
+                       || parts[0] == "Όνομα κανόνα") { current_rule_name = parts[1].Trim(); }
                     if (parts[0] == "Enabled" || parts[0] == "Habilitada"
                         || parts[0] == "Attivata" || parts[0] == "Включен"
                         || parts[0] == "Activé" || parts[0] == "Povoleno"
@@ -162,21 +162,21 @@ namespace SysVulnCheck.Decorators
                         || parts[0] == "Habilitado" || parts[0] == "사용"
                         || parts[0] == "Engedélyezve" || parts[0] == "已启用"
                         || parts[0] == "Aktiviert" || parts[0] == "啟用"
-                        || parts[0] == "Ενεργοποιημένο") { successively_enabled = translate_yes_no(parts[1].Trim()); }
+                        || parts[0] == "Ενεργοποιημένο") { current_enabled = translate_yes_no(parts[1].Trim()); }
                     if (parts[0] == "Direction" || parts[0] == "Dirección"
                         || parts[0] == "Direzione" || parts[0] == "Направление"
                         || parts[0] == "Směr" || parts[0] == "Kierunek"
                         || parts[0] == "Yön" || parts[0] == "Direção"
                         || parts[0] == "방향" || parts[0] == "Irány"
                         || parts[0] == "方向" || parts[0] == "Richtung"
-                        || parts[0] == "Κατεύθυνση") { successively_direction = parts[1].Trim(); }
+                        || parts[0] == "Κατεύθυνση") { current_direction = parts[1].Trim(); }
                     if (parts[0] == "Profiles" || parts[0] == "Perfiles"
                        || parts[0] == "Profili" || parts[0] == "Profily"
                        || parts[0] == "Profile" || parts[0] == "Profiller"
                        || parts[0] == "Perfis" || parts[0] == "프로필"
                        || parts[0] == "Profilok" || parts[0] == "配置文件"
                        || parts[0] == "設定檔"
-                       || parts[0] == "Προφίλ") { successively_profiles = parts[1].Trim(); }
+                       || parts[0] == "Προφίλ") { current_profiles = parts[1].Trim(); }
                     if (parts[0] == "Grouping" || parts[0] == "Agrupamiento"
                         || parts[0] == "Raggruppamento" || parts[0] == "Группировка"
                         || parts[0] == "Groupement" || parts[0] == "Seskupení"
@@ -184,29 +184,29 @@ namespace SysVulnCheck.Decorators
                         || parts[0] == "Agrupamento" || parts[0] == "그룹화"
                         || parts[0] == "Csoportosítás" || parts[0] == "分组"
                         || parts[0] == "Gruppierung" || parts[0] == "群組"
-                        || parts[0] == "Ομαδοποίηση") { successively_grouping = parts[1].Trim(); }
+                        || parts[0] == "Ομαδοποίηση") { current_grouping = parts[1].Trim(); }
                     // LocalIP and RemoteIP have fewer localized labels than the other keys, so on
                     // the other languages these columns stay empty.
                     if (parts[0] == "LocalIP" || parts[0] == "Yerel IP"
-                        || parts[0] == "本地 IP" || parts[0] == "Lokales IP") { successively_local_ip = parts[1].Trim(); }
+                        || parts[0] == "本地 IP" || parts[0] == "Lokales IP") { current_local_ip = parts[1].Trim(); }
                     if (parts[0] == "RemoteIP" || parts[0] == "Удаленный IP-адрес"
                         || parts[0] == "Vzdálená IP adresa" || parts[0] == "Uzak IP"
-                        || parts[0] == "远程 IP" || parts[0] == "Remote-IP") { successively_remote_ip = parts[1].Trim(); }
+                        || parts[0] == "远程 IP" || parts[0] == "Remote-IP") { current_remote_ip = parts[1].Trim(); }
                     if (parts[0] == "Protocol" || parts[0] == "Protocolo"
                         || parts[0] == "Protocollo" || parts[0] == "Протокол"
                         || parts[0] == "Protocole" || parts[0] == "Protokol"
                         || parts[0] == "Protokół" || parts[0] == "Protokoll"
                         || parts[0] == "协议" || parts[0] == "Protokoll"
-                        || parts[0] == "通訊協定" || parts[0] == "Πρωτόκολλο") { successively_protocol = parts[1].Trim(); }
+                        || parts[0] == "通訊協定" || parts[0] == "Πρωτόκολλο") { current_protocol = parts[1].Trim(); }
                     if (parts[0] == "LocalPort" || parts[0] == "Локальный порт"
                         || parts[0] == "Místní port" || parts[0] == "Port lokalny"
                         || parts[0] == "Yerel Bağlantı Noktası" || parts[0] == "本地端口"
-                        || parts[0] == "Lokaler Port" || parts[0] == "本機連接埠") { successively_local_port = parts[1].Trim(); }
+                        || parts[0] == "Lokaler Port" || parts[0] == "本機連接埠") { current_local_port = parts[1].Trim(); }
                     if (parts[0] == "RemotePort" || parts[0] == "Удаленный порт"
                         || parts[0] == "Vzdálený port" || parts[0] == "Port zdalny"
                         || parts[0] == "Uzak Bağlantı Noktası" || parts[0] == "远程端口"
                         || parts[0] == "Remoteport" || parts[0] == "遠端連接埠"
-                        || parts[0] == "Απομακρυσμένη Θύρα") { successively_remote_port = parts[1].Trim(); }
+                        || parts[0] == "Απομακρυσμένη Θύρα") { current_remote_port = parts[1].Trim(); }
                     if (parts[0] == "Edge traversal" || parts[0] == "Cruce seguro del perímetro"
                         || parts[0] == "Attraversamento confini" || parts[0] == "Обход узлов"
                         || parts[0] == "Traversée latérale" || parts[0] == "Funkce Edge traversal"
@@ -214,14 +214,14 @@ namespace SysVulnCheck.Decorators
                         || parts[0] == "Travessia da borda" || parts[0] == "에지 통과"
                         || parts[0] == "Peremhálózat-átjárás" || parts[0] == "边缘遍历"
                         || parts[0] == "Edgeausnahme" || parts[0] == "邊緣周遊"
-                        || parts[0] == "Αναγνώριση ακμών") { successively_edge_traversal = translate_yes_no(parts[1].Trim()); }
+                        || parts[0] == "Αναγνώριση ακμών") { current_edge_traversal = translate_yes_no(parts[1].Trim()); }
                     if (parts[0] == "Action" || parts[0] == "Acción"
                         || parts[0] == "Azione" || parts[0] == "Действие"
                         || parts[0] == "Akce" || parts[0] == "Akcja"
                         || parts[0] == "Eylem" || parts[0] == "Ação"
                         || parts[0] == "작업" || parts[0] == "Művelet"
                         || parts[0] == "操作" || parts[0] == "Aktion"
-                        || parts[0] == "動作" || parts[0] == "Ενέργεια") { successively_action = parts[1].Trim(); }
+                        || parts[0] == "動作" || parts[0] == "Ενέργεια") { current_action = parts[1].Trim(); }
                     // Only the first 12 keys found are logged, enough to show which labels the
                     // output used.
                     if (number_key_messages > 0)
@@ -241,7 +241,7 @@ namespace SysVulnCheck.Decorators
         /// Reads the on/off state of each profile from "show allprofiles"; each profile section has
         /// a header line, a line that starts with "----------", and then a "State  ON" style line.
         /// </summary>
-        private DataTable parseNetsh2(string output)
+        private DataTable parseNetshProfiles(string output)
         {
             DataTable table = new DataTable("FirewallStatus");
             table.Columns.Add("domain", typeof(string));
@@ -253,11 +253,11 @@ namespace SysVulnCheck.Decorators
             string line_before_line = "";
 
             // only aimed at domain, private, public
-            List<string> counter = new List<string>();
+            List<string> profile_states = new List<string>();
             string debug_print = "FIREWALL TABLE KEYS 2: ";
 
             string[] all_three_states = new string[3];
-            string[] help_str;
+            string[] state_parts;
 
             for (int i = 0; i < lines.Length; i++)
             {
@@ -274,13 +274,13 @@ namespace SysVulnCheck.Decorators
                     // Splits the line after the dashes at the first space into the label and the
                     // rest; the state is the trimmed rest. A dash line as the last line, or a next
                     // line with no space, throws here.
-                    help_str = lines[i + 1].Split(new char[] { ' ' }, 2);
-                    all_three_states[1] = help_str[0];
+                    state_parts = lines[i + 1].Split(new char[] { ' ' }, 2);
+                    all_three_states[1] = state_parts[0];
 
-                    all_three_states[2] = help_str[1].Trim(); // ON/OFF
+                    all_three_states[2] = state_parts[1].Trim(); // ON/OFF
                     // The column order assumes netsh lists the domain, private and public profiles
                     // in that order; fewer than three dash lines throws at the row add.
-                    counter.Add(all_three_states[2]);
+                    profile_states.Add(all_three_states[2]);
 
                     debug_print = debug_print + all_three_states[0] + ", " + all_three_states[1] + ", " + all_three_states[2] + "; ";
 
@@ -290,8 +290,8 @@ namespace SysVulnCheck.Decorators
 
             Trace.WriteLine(debug_print);
 
-            table.Rows.Add(translate(counter[0]), translate(counter[1]),
-                translate(counter[2]));
+            table.Rows.Add(translate(profile_states[0]), translate(profile_states[1]),
+                translate(profile_states[2]));
 
             return table;
         }
