@@ -102,7 +102,7 @@ namespace SysVulnCheck
 
             string[] lines = Regex.Split(output, "\r\n");
             string localIp = "";
-            string rplyip = "";
+            string remoteIp = "";
             string localPort = "";
             string remotePort = "";
             string protocol = "";
@@ -121,10 +121,10 @@ namespace SysVulnCheck
                     // if we're between records, we need to store the last one first
                     if (recordIsReady)
                     {
-                        netstatDataTable.Rows.Add(new object[] { protocol, localIp, localPort, rplyip, remotePort, status, process, pid });
+                        netstatDataTable.Rows.Add(new object[] { protocol, localIp, localPort, remoteIp, remotePort, status, process, pid });
 
                         localIp = "";
-                        rplyip = "";
+                        remoteIp = "";
                         localPort = "";
                         remotePort = "";
                         protocol = "";
@@ -139,7 +139,7 @@ namespace SysVulnCheck
                     localIp = ipPortPair[0];
                     localPort = ipPortPair[1];
                     ipPortPair = splitIpPort(elements[3]);
-                    rplyip = ipPortPair[0];
+                    remoteIp = ipPortPair[0];
                     remotePort = ipPortPair[1];
 
                     // TCP lines carry a state at index 4 and the PID at index 5. UDP lines have no
@@ -186,9 +186,9 @@ namespace SysVulnCheck
             // we've run out of lines, so we definitely need to store the last captured record
             if (recordIsReady)
             {
-                netstatDataTable.Rows.Add(new object[] { protocol, localIp, localPort, rplyip, remotePort, status, process, pid });
+                netstatDataTable.Rows.Add(new object[] { protocol, localIp, localPort, remoteIp, remotePort, status, process, pid });
                 localIp = "";
-                rplyip = "";
+                remoteIp = "";
                 localPort = "";
                 remotePort = "";
                 protocol = "";

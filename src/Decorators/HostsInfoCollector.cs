@@ -41,7 +41,7 @@ namespace SysVulnCheck.Decorators
             table.Columns.Add("host", typeof(string));
             table.Columns.Add("comment", typeof(string));
 
-            string[] test;
+            string[] fields;
             string redirect = string.Empty;
             string host = string.Empty;
             string comment = string.Empty;
@@ -61,15 +61,15 @@ namespace SysVulnCheck.Decorators
                     comment = string.Empty;
                     // Splits on any run of whitespace, so leading, repeated or tab separators leave
                     // no empty redirect or host fields.
-                    test = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-                    redirect = test[0];
-                    if (test.Length > 1) { host = test[1]; }
+                    fields = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    redirect = fields[0];
+                    if (fields.Length > 1) { host = fields[1]; }
                     // The comment is everything after the first '#', so it also fills when '#'
                     // follows the host directly.
                     if (line.Contains("#"))
                     {
-                        test = line.Split(new char[] { '#' }, 2);
-                        comment = test[1];
+                        fields = line.Split(new char[] { '#' }, 2);
+                        comment = fields[1];
                     }
                     table.Rows.Add(redirect, host, comment);
                 }

@@ -22,11 +22,11 @@ namespace SysVulnCheck.Decorators
             Trace.WriteLine("Smb1Check");
             Console.WriteLine("Running Smb1Check...");
             string result = runSc();
-            DataTable pendingU = parseSc(result);
+            DataTable smb1Table = parseSc(result);
 
-            if (pendingU != null)
+            if (smb1Table != null)
             {
-                dataSet.Tables.Add(pendingU);
+                dataSet.Tables.Add(smb1Table);
             }
 
             return dataSet;

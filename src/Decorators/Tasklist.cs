@@ -139,13 +139,13 @@ namespace SysVulnCheck.Decorators
                     session = cols[2];
                     user_name = cols[4];
 
-                    string[] colonOne = cols[1].Split(new char[] { ' ' }, 2);
-                    if(colonOne.Length == 2)
+                    string[] pidAndSessionName = cols[1].Split(new char[] { ' ' }, 2);
+                    if(pidAndSessionName.Length == 2)
                     {
-                        pid = colonOne[0];
-                        session_name = colonOne[1];
+                        pid = pidAndSessionName[0];
+                        session_name = pidAndSessionName[1];
                     }
-                    else if(colonOne.Length == 1)
+                    else if(pidAndSessionName.Length == 1)
                     {
                         pid = cols[1];
                         // With no session name, a single space is stored so the row does not count
@@ -153,11 +153,11 @@ namespace SysVulnCheck.Decorators
                         session_name = " ";
                     }
 
-                    string[] colonSix = cols[5].Split(new char[] { ' ' }, 2);
-                    if(colonSix.Length == 2)
+                    string[] cpuTimeAndTitle = cols[5].Split(new char[] { ' ' }, 2);
+                    if(cpuTimeAndTitle.Length == 2)
                     {
-                        cpu_time = colonSix[0];
-                        window_title = colonSix[1];
+                        cpu_time = cpuTimeAndTitle[0];
+                        window_title = cpuTimeAndTitle[1];
                     }
                     if(cols.Length == 7)
                     {
@@ -167,11 +167,11 @@ namespace SysVulnCheck.Decorators
                     // cols[3] looks like "12,345 K Running". Splitting on the unit gives mem
                     // "12,345" and status "Running", and the unit is added back afterwards, so
                     // mem_usage becomes "12,345 K".
-                    string[] colonThree = Regex.Split(cols[3]," [^0-9]{1,2} ");
-                    if(colonThree.Length == 2)
+                    string[] memAndStatus = Regex.Split(cols[3]," [^0-9]{1,2} ");
+                    if(memAndStatus.Length == 2)
                     {
-                        mem_usage = colonThree[0];
-                        status = colonThree[1];
+                        mem_usage = memAndStatus[0];
+                        status = memAndStatus[1];
                     }
                     Match m1 = Regex.Match(cols[3], " [^0-9]{1,2} ");
                     if(m1.Success)
@@ -188,35 +188,35 @@ namespace SysVulnCheck.Decorators
                     image_name = cols[0];
                     user_name = cols[3];
 
-                    string[] colonOne = cols[1].Split(new char[] { ' ' }, 2);
-                    if(colonOne.Length == 2)
+                    string[] pidAndSessionName = cols[1].Split(new char[] { ' ' }, 2);
+                    if(pidAndSessionName.Length == 2)
                     {
-                        pid = colonOne[0];
-                        session_name = colonOne[1];
+                        pid = pidAndSessionName[0];
+                        session_name = pidAndSessionName[1];
                     }
-                    else if(colonOne.Length == 1)
+                    else if(pidAndSessionName.Length == 1)
                     {
                         pid = cols[1];
                         session_name = " ";
                     }
                     
-                    string[] colonFour = cols[4].Split(new char[] { ' ' }, 2);
-                    if(colonFour.Length == 2)
+                    string[] cpuTimeAndTitle = cols[4].Split(new char[] { ' ' }, 2);
+                    if(cpuTimeAndTitle.Length == 2)
                     {
-                        cpu_time = colonFour[0];
-                        window_title = colonFour[1];
+                        cpu_time = cpuTimeAndTitle[0];
+                        window_title = cpuTimeAndTitle[1];
                     }
 
-                    string[] colonTwo = Regex.Split(cols[2],@" [^0-9]{1,2} ");
-                    if(colonTwo.Length == 2)
+                    string[] sessionMemAndStatus = Regex.Split(cols[2],@" [^0-9]{1,2} ");
+                    if(sessionMemAndStatus.Length == 2)
                     {
-                        string[] subColonTwo = colonTwo[0].Split(new char[] { ' ' }, 2);
-                        if (subColonTwo.Length == 2)
+                        string[] sessionAndMem = sessionMemAndStatus[0].Split(new char[] { ' ' }, 2);
+                        if (sessionAndMem.Length == 2)
                         {
-                            session = subColonTwo[0];
-                            mem_usage = subColonTwo[1];
+                            session = sessionAndMem[0];
+                            mem_usage = sessionAndMem[1];
                         }
-                        status = colonTwo[1];
+                        status = sessionMemAndStatus[1];
                     }
                     Match m2 = Regex.Match(cols[2], @" [^0-9]{1,2} ");
                     if (m2.Success)
