@@ -79,8 +79,8 @@ namespace SysVulnCheck
                 var securityDescriptor = queryObj.InvokeMethod("GetSecurityDescriptor", null, invocationOptions);
                 var sd = (ManagementBaseObject)securityDescriptor["Descriptor"];
                 // With no descriptor or a null DACL the share's row keeps empty user lists.
-                var employees = (sd?["DACL"] as ManagementBaseObject[]) ?? new ManagementBaseObject[0];
-                var warraper = queryObj["Name"] as string;
+                var dacl = (sd?["DACL"] as ManagementBaseObject[]) ?? new ManagementBaseObject[0];
+                var shareName = queryObj["Name"] as string;
                 string folderPath = string.Empty;
                 string caption = string.Empty;
 
@@ -96,27 +96,27 @@ namespace SysVulnCheck
                 List<string> addedUsers = new List<string>();
 
                 // The share name is escaped because it is placed inside a quoted WQL string.
-                ManagementObjectSearcher queryRes2 =
+                ManagementObjectSearcher pathSearcher =
                                     new ManagementObjectSearcher("SELECT Path FROM Win32_share WHERE Name = " +
-                                    "'" + escapeWql(warraper) + "'");
+                                    "'" + escapeWql(shareName) + "'");
 
                 // get absolute path
-                foreach (ManagementBaseObject objRes in queryRes2.Get())
+                foreach (ManagementBaseObject objRes in pathSearcher.Get())
                 {
-                    folderPath = (String)((ManagementObject)objRes)["Path"];
+                    folderPath = (String)objRes["Path"];
                 }
 
                 caption = queryObj["Name"] as string;
 
-                foreach (var empl in employees)
+                foreach (var ace in dacl)
                 {
-                    var trustee = empl["Trustee"] as ManagementBaseObject;
+                    var trustee = ace["Trustee"] as ManagementBaseObject;
                     string name = string.Empty;
 
                     // AccessMask and AceType are parsed as integers and then tested bitwise below.
-                    int au = int.Parse(empl["AccessMask"]?.ToString() ?? "");
+                    int accessMask = int.Parse(ace["AccessMask"]?.ToString() ?? "");
 
-                    int type = int.Parse(empl["AceType"]?.ToString() ?? "");
+                    int aceType = int.Parse(ace["AceType"]?.ToString() ?? "");
 
                     try
                     {
@@ -141,16 +141,16 @@ namespace SysVulnCheck
                     }
 
                     // allow ACE
-                    if (type == 0)
+                    if (aceType == 0)
                     {
                         allowedUsers = allowedUsers + name + ", ";
 
                         // write permissions
-                        if ((au & 2032127) == 2032127)
+                        if ((accessMask & 2032127) == 2032127)
                         {
                             allowedWriteUsers = allowedWriteUsers + name + ", ";
                         }
-                        else if ((au & 1245631) == 1245631)
+                        else if ((accessMask & 1245631) == 1245631)
                         {
                             allowedWriteUsers = allowedWriteUsers + name + ", ";
                         }
@@ -161,11 +161,11 @@ namespace SysVulnCheck
                         allowedUsers = allowedUsers + name + " (denied), ";
 
                         // write permissions
-                        if ((au & 2032127) == 2032127)
+                        if ((accessMask & 2032127) == 2032127)
                         {
                             allowedWriteUsers = allowedWriteUsers + name + " (denied), ";
                         }
-                        else if ((au & 1245631) == 1245631)
+                        else if ((accessMask & 1245631) == 1245631)
                         {
                             allowedWriteUsers = allowedWriteUsers + name + " (denied), ";
                         }
@@ -177,10 +177,10 @@ namespace SysVulnCheck
                 {
                     // Also reads the folder's file system ACL, including inherited rules, which
                     // can differ from the share permissions.
-                    DirectoryInfo dror = new DirectoryInfo(folderPath);
-                    DirectorySecurity permiss = dror.GetAccessControl(AccessControlSections.Access);
+                    DirectoryInfo folder = new DirectoryInfo(folderPath);
+                    DirectorySecurity folderSecurity = folder.GetAccessControl(AccessControlSections.Access);
 
-                    AuthorizationRuleCollection rules = permiss.GetAccessRules(true, true, typeof(NTAccount));
+                    AuthorizationRuleCollection rules = folderSecurity.GetAccessRules(true, true, typeof(NTAccount));
                     foreach (FileSystemAccessRule fsar in rules)
                     {
                         // One identity can have several rules, for example inherited and explicit
