@@ -38,7 +38,7 @@ namespace SysVulnCheck
             wUpdateResultsTable.Columns.Add("installed_on", typeof(DateTime));
 
 
-            List<string> list = new List<string>();
+            List<string> kbs = new List<string>();
 
             try
             {
@@ -50,9 +50,9 @@ namespace SysVulnCheck
                 const int numberOfTries = 4;
                 DateTime parsedTime = DateTime.MinValue;    // For time January 1, 0001 00:00:00
 
-                foreach (ManagementObject WmiObject in Collection)    // Technical Info
+                foreach (ManagementObject WmiObject in Collection)
                 {
-                    list.Add(WmiObject["HotFixID"].ToString());
+                    kbs.Add(WmiObject["HotFixID"].ToString());
 
                     int k = numberOfTries;
                     parsedTime = DateTime.MinValue;
@@ -60,7 +60,7 @@ namespace SysVulnCheck
                     {
                         try
                         {
-                            if (k == 4)
+                            if (k == numberOfTries)
                             {
                                 //case 1: "5/17/2020" - The "installedon" string in the win32native object is parsed like this in WMI invoke
                                 parsedTime = DateTime.ParseExact(WmiObject["InstalledOn"].ToString(), "M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture);
@@ -167,10 +167,10 @@ namespace SysVulnCheck
 
                             // Only patches not already returned by Win32_QuickFixEngineering are
                             // added, so each id appears once in WinUpdates.
-                            if (!list.Contains(patch_id))
+                            if (!kbs.Contains(patch_id))
                             {
                                 //if patch is found in the event logs which was not found by previous search
-                                list.Add(patch_id);
+                                kbs.Add(patch_id);
 
                                 // WMI TimeWritten looks like "yyyyMMddHHmmss.ffffff+ooo"; the
                                 // fraction and offset are cut off before parsing.
@@ -205,7 +205,7 @@ namespace SysVulnCheck
                 Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "productName", "").ToString(),
                 Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber", "").ToString(),
                 Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ReleaseId", "").ToString(),
-                list, security_patches, last_security_update
+                kbs, security_patches, last_security_update
             );
 
             // Every checker gets its own new row of resultsTable so the results share the table's
