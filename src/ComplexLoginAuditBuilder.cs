@@ -144,7 +144,7 @@ namespace SysVulnCheck
         {
             List<RdpConnLog> tempRdpConnLogLst = new List<RdpConnLog>();
             // Each chain is a run of consecutive 4625 events from one source address.
-            List<List<EvtLog>> attempt_chains = getAttemptChains_(_loginAudit.the_rest_logs, "source_ip");
+            List<List<EvtLog>> attempt_chains = getAttemptChains(_loginAudit.the_rest_logs, "source_ip");
 
             foreach (List<EvtLog> lst in attempt_chains)
             {
@@ -371,10 +371,10 @@ namespace SysVulnCheck
 
             // The remote chains here break also on a user change. One address trying many names
             // gives many short chains.
-            attempt_chains = getAttemptChains_(_loginAudit.the_rest_logs, "domain_user");
+            attempt_chains = getAttemptChains(_loginAudit.the_rest_logs, "domain_user");
 
             // local
-            foreach (List<EvtLog> chain in getAttemptChains_(_loginAudit.local_4625_logs, "domain_user"))
+            foreach (List<EvtLog> chain in getAttemptChains(_loginAudit.local_4625_logs, "domain_user"))
             {
                 if (chain.Count >= _b_force_th)
                 {
@@ -585,7 +585,7 @@ namespace SysVulnCheck
         /// <param name="log_list"></param>
         /// <param name="key_var"></param>
         /// <returns></returns>
-        private List<List<EvtLog>> getAttemptChains_(List<EvtLog> log_list, string key_var)
+        private List<List<EvtLog>> getAttemptChains(List<EvtLog> log_list, string key_var)
         {
             List<List<EvtLog>> attempt_chains = new List<List<EvtLog>>();
             EvtLog e_prev = null;
@@ -654,7 +654,7 @@ namespace SysVulnCheck
             {
                 if (e.event_id == e_prev.event_id && e.source_ip == e_prev.source_ip)
                 {
-                    if (timeDiffOk(e_prev.log_time.Value, e.log_time.Value))
+                    if (chainTimeDiffOk(e_prev.log_time.Value, e.log_time.Value))
                     {
                         return true;
                     }
@@ -665,7 +665,7 @@ namespace SysVulnCheck
                 if (e.event_id == e_prev.event_id && e.source_ip == e_prev.source_ip &&
                 e_prev.domain_user == e.domain_user)
                 {
-                    if (timeDiffOk(e_prev.log_time.Value, e.log_time.Value))
+                    if (chainTimeDiffOk(e_prev.log_time.Value, e.log_time.Value))
                     {
                         return true;
                     }
@@ -677,7 +677,7 @@ namespace SysVulnCheck
         /// <summary>
         /// Relies on events in ascending time order. A negative gap also passes.
         /// </summary>
-        private bool timeDiffOk(DateTime dateTime1, DateTime dateTime2)
+        private bool chainTimeDiffOk(DateTime dateTime1, DateTime dateTime2)
         {
             TimeSpan ts = (dateTime2 - dateTime1);
             if (ts.TotalSeconds < _log_fail_chain_th)
@@ -689,7 +689,7 @@ namespace SysVulnCheck
         /// <summary>
         /// A fixed 4-second window for treating events as duplicates.
         /// </summary>
-        private bool timeDiffOk2(DateTime dateTime1, DateTime dateTime2)
+        private bool duplicateTimeDiffOk(DateTime dateTime1, DateTime dateTime2)
         {
             TimeSpan ts = (dateTime2 - dateTime1);
             if (ts.TotalSeconds < 4)
@@ -710,7 +710,7 @@ namespace SysVulnCheck
                 EvtLog prev = lst.Last();
                 if (e.event_id == prev.event_id)
                 {
-                    if (timeDiffOk2(prev.log_time.Value, e.log_time.Value) &&
+                    if (duplicateTimeDiffOk(prev.log_time.Value, e.log_time.Value) &&
                         e.logon_process_name == prev.logon_process_name &&
                         e.domain_user == prev.domain_user &&
                         e.source_ip == prev.source_ip &&
