@@ -82,8 +82,8 @@ namespace SysVulnCheck.Decorators
                 {
                     // Actions is a binary value; it is decoded as UTF-16 and then reduced to
                     // printable text so the strings inside it can be read.
-                    byte[] n = ((byte[])task.GetValue("Actions"));
-                    Actions = removeNonAscii(System.Text.Encoding.Unicode.GetString(n)).Trim();
+                    byte[] actionBytes = (byte[])task.GetValue("Actions");
+                    Actions = removeNonAscii(System.Text.Encoding.Unicode.GetString(actionBytes)).Trim();
                 }
 
                 if (task.GetValue("Description") != null)
@@ -108,7 +108,7 @@ namespace SysVulnCheck.Decorators
             {
                 if(s[i] > 31 && s[i] < 127)
                 {
-                    cleanString[i] = (char)s[i];
+                    cleanString[i] = s[i];
                 }
                 else
                 {
