@@ -8,8 +8,8 @@ namespace SysVulnCheck.Decorators
 {
     /// <summary>
     /// Adds a table of installed browsers and mail clients, non-Microsoft applications, uninstall
-    /// events, PowerShell events, service stop, log-clear and service-creation events, and port
-    /// 257/258 records to the decorated result's DataSet.
+    /// events, PowerShell events, service stop, log-clear and service-creation events, and tvnserver
+    /// events 257 and 258 to the decorated result's DataSet.
     /// </summary>
     class AppsInfoCollector : ResultObjectDecor
     {

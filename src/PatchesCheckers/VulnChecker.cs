@@ -114,19 +114,11 @@ namespace SysVulnCheck.PatchesCheckers
         }
 
         /// <summary>
-        /// Returns true when the two versions are equal.
+        /// Returns true when detected_v is bigger than expected_v, and also when the two are equal.
         /// </summary>
         protected bool isBiggerOrEqual(Version detected_v, Version expected_v)
         {
-            bool is_bigger;
-            int retval = (detected_v).CompareTo(expected_v);
-
-            if (retval >= 0)
-                is_bigger = true;
-            else
-                is_bigger = false;
-
-            return is_bigger;
+            return detected_v.CompareTo(expected_v) >= 0;
         }
 
         /// <summary>
