@@ -227,20 +227,20 @@ namespace SysVulnCheck
             // before the builder is swapped.
             evtLogRetr.evtLogBuilder = new Logs462xBuilder();
             evtLogRetr.constructLogList();
-            List<EvtLog> evtLogLst1 = evtLogRetr.getEvtLogLst();
+            List<EvtLog> securityLogs = evtLogRetr.getEvtLogLst();
 
             evtLogRetr.evtLogBuilder = new LogsMSWin1();
             evtLogRetr.constructLogList();
-            List<EvtLog> evtLogLst2 = evtLogRetr.getEvtLogLst();
+            List<EvtLog> localSessionLogs = evtLogRetr.getEvtLogLst();
 
             evtLogRetr.evtLogBuilder = new LogsMSWin2();
             evtLogRetr.constructLogList();
-            List<EvtLog> evtLogLst3 = evtLogRetr.getEvtLogLst();
+            List<EvtLog> remoteConnectionLogs = evtLogRetr.getEvtLogLst();
 
 
             // The security list feeds both the login audit and, further down, the raw
             // security_logs table.
-            lalDir.loginAuditBuilder = new ComplexLoginAuditBuilder(evtLogLst1, 5, 300);
+            lalDir.loginAuditBuilder = new ComplexLoginAuditBuilder(securityLogs, 5, 300);
             lalDir.constructLoginAudit();
             ResultObject lalResults = lalDir.getLoginAudit();
 
@@ -274,17 +274,17 @@ namespace SysVulnCheck
             remoteConnectionTable.Columns.Add("workstation_name", typeof(string));
             remoteConnectionTable.Columns.Add("log_time", typeof(DateTime));
 
-            foreach (EvtLog evtLogLine in evtLogLst1)
+            foreach (EvtLog evtLogLine in securityLogs)
             {
                 evtLogLine.addRowSecur(securityTable);
             }
 
-            foreach (EvtLog evtLogLine in evtLogLst2)
+            foreach (EvtLog evtLogLine in localSessionLogs)
             {
                 evtLogLine.addRowMSWin(localSessionTable);
             }
 
-            foreach (EvtLog evtLogLine in evtLogLst3)
+            foreach (EvtLog evtLogLine in remoteConnectionLogs)
             {
                 evtLogLine.addRowMSWin(remoteConnectionTable);
             }
