@@ -103,10 +103,10 @@ namespace SysVulnCheck.Decorators
             {
                 // Splitting at most into two keeps colons inside the value, and lines without a
                 // colon are skipped.
-                string[] parts2 = line.Split(new char[] { ':' }, 2);
-                if (parts2.Length == 2)
+                string[] label_value = line.Split(new char[] { ':' }, 2);
+                if (label_value.Length == 2)
                 {
-                    parts.Add(parts2[1].Trim());
+                    parts.Add(label_value[1].Trim());
                 }
                 
             }
